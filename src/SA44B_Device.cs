@@ -182,8 +182,10 @@ namespace HoundSharp
                     new NamedPipeClientStream(".", "USBSADATAA",
                         PipeDirection.InOut);
             pipeClient.Connect();
-            // Message mode keeps each write from the helper as one unit on reads.
-            pipeClient.ReadMode = PipeTransmissionMode.Message;
+            // Message mode keeps each write from the helper as one unit on reads; only Windows
+            // has it, and elsewhere ReadFileSafe gathers a reply from byte mode reads instead.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                pipeClient.ReadMode = PipeTransmissionMode.Message;
             System.Threading.Thread.Sleep(50);
             // Open the device
             outbuf[0] = 76; outbuf[1] = 0; outbuf[2] = 0;
