@@ -1,9 +1,55 @@
+using System;
+using System.IO;
 using Xunit;
 
 namespace HoundSharp.Tests
 {
-    public class SA44B_DeviceTests
+    /// <summary>
+    /// Starts the device stand-in beside the tests once; the library is static and holds one device.
+    /// </summary>
+    public class DeviceFixture : IDisposable
     {
+        public DeviceFixture()
+        {
+            Environment.SetEnvironmentVariable("HOUND2PIPE_SIGNAL", "100.3e6 -30; 50e6 -20 1000 5000 400 0.3");
+            Environment.SetEnvironmentVariable("HOUND2PIPE_TEMPERATURE", "-5.5");
+            Environment.SetEnvironmentVariable("HOUND2PIPE_EXTREF", null);
+            SA44B_Device.myPipeExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HOUND2PIPE.exe");
+            SA44B_Device.SHAPI_Initialize();
+        }
+
+        public void Dispose()
+        {
+            SA44B_Device.SHAPI_CyclePowerOnExit();
+        }
+    }
+
+    public class SA44B_DeviceTests : IClassFixture<DeviceFixture>
+    {
+        // Slow sweep points are spaced by the ADC clock at clock 0 over the FFT size.
+        private const double SlowBin = 486111.111 / 512;
+
+        private static int Peak(double[] dB, int count)
+        {
+            int peak = 0;
+            for (int i = 1; i < count; i++)
+            {
+                if (dB[i] > dB[peak])
+                    peak = i;
+            }
+            return peak;
+        }
+
+        private static MEAS_RCVR_STRUCT Receive(double freq, double lowPass)
+        {
+            MEAS_RCVR_STRUCT mrs = new MEAS_RCVR_STRUCT();
+            mrs.RFFrequency = freq;
+            mrs.UseLPF = 1;
+            mrs.AudioLPFreq = lowPass;
+            Assert.Equal(0, SA44B_Device.SHAPI_RunMeasurementReceiver(ref mrs));
+            return mrs;
+        }
+
         [Fact]
         public void Configure_RejectsDecimationAndClockOutOfRange()
         {
@@ -11,6 +57,117 @@ namespace HoundSharp.Tests
             Assert.Equal(200, SA44B_Device.SHAPI_Configure(0, 0, 1, 17, 0, 0));
             Assert.Equal(200, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, -1));
             Assert.Equal(200, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 2));
+        }
+
+        [Fact]
+        public void SlowSweep_FindsCarrierAtItsLevel()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+            int count = SA44B_Device.SHAPI_GetSlowSweepCount(100e6, 101e6, 512);
+            double[] dB = new double[count];
+            int returnCount = 0;
+            Assert.Equal(0, SA44B_Device.SHAPI_GetSlowSweep(dB, 100e6, 101e6, ref returnCount, 512, 1, 0));
+            Assert.Equal(count, returnCount);
+            int peak = Peak(dB, count);
+            Assert.InRange(peak, 0.3e6 / SlowBin - 2, 0.3e6 / SlowBin + 2);
+            Assert.InRange(dB[peak], -32.0, -28.0);
+        }
+
+        [Fact]
+        public void FastSweep_PeaksAtCarrier()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+            int count = SA44B_Device.SHAPI_GetFastSweepCount(100e6, 101e6, 64);
+            double[] dB = new double[count];
+            int returnCount = 0;
+            Assert.Equal(0, SA44B_Device.SHAPI_GetFastSweep(dB, 100e6, 101e6, ref returnCount, 64, 0));
+            Assert.Equal(count, returnCount);
+            // 32 points per 200 kHz step.
+            Assert.InRange(Peak(dB, count), 0.3e6 / 6250 - 1, 0.3e6 / 6250 + 1);
+        }
+
+        [Fact]
+        public void MeasurementReceiver_ReadsFMAndAM()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+            MEAS_RCVR_STRUCT mrs = Receive(50e6, 3000);
+            Assert.InRange(mrs.FMAudioFreq, 990, 1010);
+            Assert.InRange(mrs.FMPeakPlus, 4500, 5500);
+            Assert.InRange(mrs.AMAudioFreq, 396, 404);
+            // 30 % AM is 21.2 % rms.
+            Assert.InRange(mrs.AMRMS, 19, 23.5);
+        }
+
+        [Fact]
+        public void IQDataPacket_HoldsCarrierAtTunedCentre()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+            int[] pI = new int[65536];
+            int[] pQ = new int[65536];
+            double centre = 50e6;
+            Assert.Equal(0, SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref centre, 65536));
+            Assert.InRange(centre, 50e6 - 1000, 50e6 + 1000);
+            // A -20 dBm carrier is 10961 counts at mid sensitivity, 0 dB attenuation.
+            double mag = 0;
+            for (int i = 0; i < 65536; i++)
+                mag += Math.Sqrt((double)pI[i] * pI[i] + (double)pQ[i] * pQ[i]);
+            Assert.InRange(mag / 65536, 10961 * 0.9, 10961 * 1.1);
+        }
+
+        [Fact]
+        public void OscRatio_MovesTunedCentre()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+            int[] pI = new int[4096];
+            int[] pQ = new int[4096];
+            double nominal = 50e6;
+            SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref nominal, 4096);
+            double shifted = 50e6;
+            SA44B_Device.SHAPI_SetOscRatio(1 + 1e-5);
+            try
+            {
+                SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref shifted, 4096);
+            }
+            finally
+            {
+                SA44B_Device.SHAPI_SetOscRatio(1.0);
+            }
+            // 10 ppm of 50 MHz is 500 Hz.
+            Assert.True(shifted - nominal > 400, (shifted - nominal).ToString());
+        }
+
+        [Fact]
+        public void GetRBW_ScalesWithDecimationAndFFTSize()
+        {
+            Assert.Equal(1600.0, SA44B_Device.SHAPI_GetRBW(1024, 1));
+            Assert.Equal(400.0, SA44B_Device.SHAPI_GetRBW(2048, 2));
+        }
+
+        [Fact]
+        public void Temperature_ReadsSensor()
+        {
+            Assert.Equal(-5.5, SA44B_Device.SHAPI_GetTemperature());
+        }
+
+        [Fact]
+        public void SelectExt10MHz_WithoutReference_ReturnsNoExtRef()
+        {
+            Assert.Equal(201, SA44B_Device.SHAPI_SelectExt10MHz());
+        }
+
+        [Fact]
+        public void CyclePort_DeviceStillAnswers()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_CyclePort());
+            Assert.Equal(-5.5, SA44B_Device.SHAPI_GetTemperature());
+        }
+
+        [Fact]
+        public void CyclePowerOnExit_HelperEndsAndDeviceReconnects()
+        {
+            SA44B_Device.SHAPI_CyclePowerOnExit();
+            Assert.Equal(0, SA44B_Device.SHAPI_Initialize());
+            Assert.Equal(-5.5, SA44B_Device.SHAPI_GetTemperature());
         }
     }
 }
