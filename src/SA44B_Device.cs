@@ -799,7 +799,7 @@ namespace HoundSharp
             double ifLoss = 15.83;
             // Gain loss terms are read as 0.02 dB per count from the calibration words.
             mixLoss = GainMid2High * 0.02 + 12.0 - 2.56;
-            ifLoss = ifLoss * 0.02 + 16.0 - 2.56;
+            ifLoss = GainLow2Mid * 0.02 + 16.0 - 2.56;
 
             if (freq < 150000000.0)
             {
@@ -861,7 +861,7 @@ namespace HoundSharp
                         freqint = (int)Math.Floor((freq - 300000) / 50000);
                         freq2int = freqint + 1;
                         freqfrac = (freq - 300000) / 50000 - freqint;
-                        prmad = LowBandPreamp[0] * 0.1 - (LFPreampRolloff[freqint] * (1.0 - freqfrac) - LFPreampRolloff[freq2int] * freqfrac) / 32.0;
+                        prmad = LowBandPreamp[0] * 0.1 - (LFPreampRolloff[freqint] * (1.0 - freqfrac) + LFPreampRolloff[freq2int] * freqfrac) / 32.0;
                     }
                 }
             }
@@ -973,7 +973,7 @@ namespace HoundSharp
 
             Array.Copy(SANData, base1, LowBandPreamp, 0, 75 * 2);
             base1 += 150;
-            Array.Copy(SANData, base1, HighBandPreamp, 0, 75 * 2);
+            Array.Copy(SANData, base1, HighBandPreamp, 0, 426);
             base1 += 426;
             return 0;
         }
@@ -2208,8 +2208,8 @@ namespace HoundSharp
             // The arrays must hold 65536 samples, matching the fixed loop lengths in
             // FillMeasRcvrStruct.
             SHAPI_GetIQDataPacket(iBigI, iBigQ, ref RFFREQUENCY, 65536);
-            FillMeasRcvrStruct(ref mrs, lastDecimation, iBigI, iBigQ);
             mrs.RFFrequency = RFFREQUENCY;
+            FillMeasRcvrStruct(ref mrs, lastDecimation, iBigI, iBigQ);
             return 0;
         }
         /// <summary>
@@ -2472,12 +2472,12 @@ namespace HoundSharp
             {
                 if (i == n2)
                 {
-                    dWindow[i] = (1);
+                    dWindow[i] = (2 * PI * fc);
                 }
                 else
                 {
-                    // Sinc kernel at fc cycles per sample, with the centre tap 1 and a Blackman
-                    // window applied.
+                    // Sinc kernel at fc cycles per sample, with the centre tap at its limit
+                    // 2 pi fc and a Blackman window applied.
                     dWindow[i] = (Math.Sin(2 * PI * fc * (i - n2)) / (i - n2));
                 }
                 dWindow[i] *= (0.42 - 0.5 * Math.Cos(2 * PI * i / (n - 1))

@@ -11,7 +11,7 @@ namespace HoundSharp.Tests
     {
         public DeviceFixture()
         {
-            Environment.SetEnvironmentVariable("HOUND2PIPE_SIGNAL", "100.3e6 -30; 50e6 -20 1000 5000 400 0.3");
+            Environment.SetEnvironmentVariable("HOUND2PIPE_SIGNAL", "100.3e6 -30; 50e6 -20 1000 5000 400 0.3; 525e3 -30; 2000.2e6 -40");
             Environment.SetEnvironmentVariable("HOUND2PIPE_TEMPERATURE", "-5.5");
             Environment.SetEnvironmentVariable("HOUND2PIPE_EXTREF", null);
             SA44B_Device.myPipeExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HOUND2PIPE.exe");
@@ -38,6 +38,14 @@ namespace HoundSharp.Tests
                     peak = i;
             }
             return peak;
+        }
+
+        private static double SweepPeak(double start, double stop, int imageHandling)
+        {
+            int count = SA44B_Device.SHAPI_GetSlowSweepCount(start, stop, 512);
+            double[] dB = new double[count];
+            Assert.Equal(0, SA44B_Device.SHAPI_GetSlowSweep(dB, start, stop, ref count, 512, 1, imageHandling));
+            return dB[Peak(dB, count)];
         }
 
         private static MEAS_RCVR_STRUCT Receive(double freq, double lowPass)
@@ -87,15 +95,55 @@ namespace HoundSharp.Tests
         }
 
         [Fact]
-        public void MeasurementReceiver_ReadsFMAndAM()
+        public void SlowSweep_LowSensitivityReadsAsMid()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+            double mid = SweepPeak(100e6, 101e6, 0);
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 0, 1, 0, 0));
+            Assert.InRange(SweepPeak(100e6, 101e6, 0), mid - 1, mid + 1);
+        }
+
+        [Fact]
+        public void SlowSweep_PreampOnReadsAsOff()
+        {
+            try
+            {
+                // One chunk around 525 kHz, where the rolloff table applies, and 2000.2 MHz in the high band.
+                Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+                SA44B_Device.SHAPI_SetPreamp(0);
+                double low = SweepPeak(425e3, 625e3, 1);
+                SA44B_Device.SHAPI_SetPreamp(1);
+                Assert.InRange(SweepPeak(425e3, 625e3, 1), low - 1, low + 1);
+                Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 1, 1, 1, 0, 0));
+                SA44B_Device.SHAPI_SetPreamp(0);
+                double high = SweepPeak(2000e6, 2001e6, 0);
+                SA44B_Device.SHAPI_SetPreamp(1);
+                Assert.InRange(SweepPeak(2000e6, 2001e6, 0), high - 1, high + 1);
+            }
+            finally
+            {
+                SA44B_Device.SHAPI_SetPreamp(0);
+            }
+        }
+
+        [Fact]
+        public void MeasurementReceiver_ReadsCarrierFMAndAM()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
             MEAS_RCVR_STRUCT mrs = Receive(50e6, 3000);
+            Assert.InRange(mrs.RFCounter, 50e6 - 20, 50e6 + 20);
             Assert.InRange(mrs.FMAudioFreq, 990, 1010);
             Assert.InRange(mrs.FMPeakPlus, 4500, 5500);
             Assert.InRange(mrs.AMAudioFreq, 396, 404);
             // 30 % AM is 21.2 % rms.
             Assert.InRange(mrs.AMRMS, 19, 23.5);
+        }
+
+        [Fact]
+        public void MeasurementReceiver_LowPassRemovesAudioAboveCutOff()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 16, 0, 0));
+            Assert.InRange(Receive(50e6, 300).FMPeakPlus, 0, 500);
         }
 
         [Fact]
