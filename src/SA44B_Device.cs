@@ -1682,9 +1682,9 @@ namespace HoundSharp
                     }
                 }
 
-                // The secondary sweep mirrors in the opposite condition from the primary because
-                // it mixes on the other side.
-                if (mixLowSel == 0)
+                // The secondary sweep mirrors in the opposite condition from the primary where
+                // it mixes on the other side; in image reject mode 1 it mixes on the same side.
+                if ((mixLowSel == 0) == (imageRejectMode == 0))
                 {
                     double tswap;
                     for (i = 1; i < FFTSize / 2; i++)
@@ -2256,7 +2256,7 @@ namespace HoundSharp
                 if (dout[i] < -Math.PI) dout[i] += 2 * Math.PI;
 
                 const double RADPERSAMP = 0.15915494309189535;
-                dout[i] = dout[i] * RADPERSAMP * 486111.111 / decimation;
+                dout[i] = dout[i] * RADPERSAMP * ADCCLK() / decimation;
                 if (i > 0) lastactival += dout[i];
                 basefreqold = valn;
             }
@@ -2264,7 +2264,11 @@ namespace HoundSharp
             // the tuned frequency.
             lastactival /= 65535.0;
             double rfc = MeasRcvrStruct.RFFrequency - lastactival;
-            double apf = decimation * MeasRcvrStruct.AudioBPFreq / 486111.111;
+            double apf = decimation * MeasRcvrStruct.AudioBPFreq / ADCCLK();
+            for (i = 1; i < 65536; i++)
+            {
+                dout[i] -= lastactival;
+            }
             if (MeasRcvrStruct.UseBPF != 0)
             {
                 double bpfgain = 1 - decimation * 0.001; //keep DC out
@@ -2272,12 +2276,8 @@ namespace HoundSharp
             }
             if (MeasRcvrStruct.UseLPF != 0)
             {
-                apf = decimation * MeasRcvrStruct.AudioLPFreq / 486111.111;
+                apf = decimation * MeasRcvrStruct.AudioLPFreq / ADCCLK();
                 BuildWindowedSinc(apf, 255, pfilt);
-                for (i = 1; i < 65536; i++)
-                {
-                    dout[i] -= lastactival;
-                }
                 LowPassAudioData(65536, 255, dout, pfilt);
             }
             bool negold = false;
@@ -2333,7 +2333,7 @@ namespace HoundSharp
                 // Average period between crossings after the first; zero crossings leave the audio
                 // frequency at 0.
                 fPeriodDev = (aZeroK2 - aZeroK1) / crossings;
-                fAudioInHertz = 486111.111 / decimation / fPeriodDev;
+                fAudioInHertz = ADCCLK() / decimation / fPeriodDev;
             }
             MeasRcvrStruct.FMAudioFreq = fAudioInHertz;
             MeasRcvrStruct.RFCounter = rfc;
@@ -2351,28 +2351,26 @@ namespace HoundSharp
                 // update the total power of this signal
                 mag += dout[i]; // assume really high gain for just power        
             }
-            // Normalises the envelope to a mean of 1, so removing 1 afterwards leaves AM depth as
+            // Normalises the envelope to a mean of 1 and removes the 1, which leaves AM depth as
             // a fraction.
             double gain = 65536 / mag;
             for (i = 0; i < 65536; i++)
             {
                 dout[i] *= gain;
+                dout[i] -= 1.0;
             }
             if (MeasRcvrStruct.UseBPF != 0)
             {
+                apf = decimation * MeasRcvrStruct.AudioBPFreq / ADCCLK();
                 double gain2 = 1 - decimation * 0.001; //keep DC out
                 BandPassFilter(apf, 65536, dout, gain2);
             }
             if (MeasRcvrStruct.UseLPF != 0)
             {
                 apf =
-                    decimation * MeasRcvrStruct.AudioLPFreq / 486111.111;
+                    decimation * MeasRcvrStruct.AudioLPFreq / ADCCLK();
                 BuildWindowedSinc(apf, 255, pfilt);
                 LowPassAudioData(65536, 255, dout, pfilt);
-                for (i = 0; i < 65536; i++)
-                {
-                    dout[i] -= 1.0;
-                }
             }
             negold = false;
             aZeroK1 = 0;
@@ -2418,7 +2416,7 @@ namespace HoundSharp
             if (crossings != 0)
             {
                 fPeriodDev = (aZeroK2 - aZeroK1) / crossings;
-                fAudioInHertz = 486111.111 / decimation / fPeriodDev;
+                fAudioInHertz = ADCCLK() / decimation / fPeriodDev;
             }
             MeasRcvrStruct.AMAudioFreq = fAudioInHertz;
             MeasRcvrStruct.AMPeakPlus = 100.0 * AMaxMin;

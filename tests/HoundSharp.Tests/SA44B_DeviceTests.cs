@@ -11,7 +11,7 @@ namespace HoundSharp.Tests
     {
         public DeviceFixture()
         {
-            Environment.SetEnvironmentVariable("HOUND2PIPE_SIGNAL", "100.3e6 -30; 50e6 -20 1000 5000 400 0.3; 525e3 -30; 2000.2e6 -40");
+            Environment.SetEnvironmentVariable("HOUND2PIPE_SIGNAL", "100.3e6 -30; 50e6 -20 1000 5000 400 0.3; 525e3 -30; 2000.2e6 -40; 4e6 -40");
             Environment.SetEnvironmentVariable("HOUND2PIPE_TEMPERATURE", "-5.5");
             Environment.SetEnvironmentVariable("HOUND2PIPE_EXTREF", null);
             SA44B_Device.myPipeExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HOUND2PIPE.exe");
@@ -48,12 +48,15 @@ namespace HoundSharp.Tests
             return dB[Peak(dB, count)];
         }
 
-        private static MEAS_RCVR_STRUCT Receive(double freq, double lowPass)
+        // A filter frequency of 0 leaves that filter off.
+        private static MEAS_RCVR_STRUCT Receive(double freq, double lowPass, double bandPass = 0)
         {
             MEAS_RCVR_STRUCT mrs = new MEAS_RCVR_STRUCT();
             mrs.RFFrequency = freq;
-            mrs.UseLPF = 1;
+            mrs.UseLPF = lowPass > 0 ? 1 : 0;
             mrs.AudioLPFreq = lowPass;
+            mrs.UseBPF = bandPass > 0 ? 1 : 0;
+            mrs.AudioBPFreq = bandPass;
             Assert.Equal(0, SA44B_Device.SHAPI_RunMeasurementReceiver(ref mrs));
             return mrs;
         }
@@ -92,6 +95,18 @@ namespace HoundSharp.Tests
             Assert.Equal(count, returnCount);
             // 32 points per 200 kHz step.
             Assert.InRange(Peak(dB, count), 0.3e6 / 6250 - 1, 0.3e6 / 6250 + 1);
+        }
+
+        [Fact]
+        public void SlowSweep_ImageRejectBelow20MHzKeepsCarrier()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+            int count = SA44B_Device.SHAPI_GetSlowSweepCount(3.93e6, 4.93e6, 512);
+            double[] dB = new double[count];
+            Assert.Equal(0, SA44B_Device.SHAPI_GetSlowSweep(dB, 3.93e6, 4.93e6, ref count, 512, 1, 0));
+            int peak = Peak(dB, count);
+            Assert.InRange(peak, 0.07e6 / SlowBin - 2, 0.07e6 / SlowBin + 2);
+            Assert.InRange(dB[peak], -42.0, -38.0);
         }
 
         [Fact]
@@ -137,6 +152,26 @@ namespace HoundSharp.Tests
             Assert.InRange(mrs.AMAudioFreq, 396, 404);
             // 30 % AM is 21.2 % rms.
             Assert.InRange(mrs.AMRMS, 19, 23.5);
+        }
+
+        [Fact]
+        public void MeasurementReceiver_BothOrNeitherFilterReadsAM()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+            foreach (MEAS_RCVR_STRUCT mrs in new[] { Receive(50e6, 3000, 400), Receive(50e6, 0) })
+            {
+                Assert.InRange(mrs.AMAudioFreq, 396, 404);
+                Assert.InRange(mrs.AMRMS, 19, 23.5);
+            }
+        }
+
+        [Fact]
+        public void MeasurementReceiver_OnClock1ReadsAudioFrequencies()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 1));
+            MEAS_RCVR_STRUCT mrs = Receive(50e6, 3000);
+            Assert.InRange(mrs.FMAudioFreq, 990, 1010);
+            Assert.InRange(mrs.AMAudioFreq, 396, 404);
         }
 
         [Fact]
