@@ -163,13 +163,14 @@ namespace HOUND2PIPE
                     reply[0] = 0xA5; reply[1] = 0x5A; reply[2] = 0xF0; reply[3] = 0x0F;
                     double vco = 10000000.0 * (pllInt + (double)pllFrac / pllMod);
                     double lo = (bandD == 4) ? vco / (1 << pllDiv) : vco / (1 << (pllDiv + bandD + 3));
-                    Samples(reply, 4, (reply.Length - 4) / 4, lo, false);
+                    Samples(reply, 4, (reply.Length - 4) / 4, lo);
                     break;
-                case 78: // 'N' fast sweep: one 512 sample block per 200 kHz step from the lower step
+                case 78: // 'N' fast sweep: one 512 sample block per 200 kHz step from the lower step,
+                    // with the LO half a step higher when the high step comes first
                     int a = d[1] + 256 * d[2];
                     int b = d[3] + 256 * d[4];
                     for (int k = 0; k < reply.Length / 2048; k++)
-                        Samples(reply, k * 2048, 512, (Math.Min(a, b) + k) * 200000.0, a > b);
+                        Samples(reply, k * 2048, 512, (Math.Min(a, b) + k) * 200000.0 + (a > b ? 100000.0 : 0));
                     break;
             }
         }
@@ -178,7 +179,7 @@ namespace HOUND2PIPE
         /// Writes count IQ samples, I then Q, 16 bit little endian, of the carriers seen through an
         /// LO at lo, plus about one count rms of noise.
         /// </summary>
-        private static void Samples(byte[] reply, int offset, int count, double lo, bool mirror)
+        private static void Samples(byte[] reply, int offset, int count, double lo)
         {
             double adc = (clock == 0) ? 486111.111 : 468750.0;
             double fs = adc / decimation;
@@ -190,7 +191,7 @@ namespace HOUND2PIPE
             {
                 double f = carriers[c][0];
                 fb[c] = ifFreq - Math.Abs(lo - f);
-                if ((clock == 1) != mirror)
+                if (clock == 1)
                     fb[c] = -fb[c];
                 double gain = sensitivity;
                 if (preamp != 0)

@@ -110,6 +110,18 @@ namespace HoundSharp.Tests
         }
 
         [Fact]
+        public void FastSweep_LowChunkBelow16MHzKeepsCarrier()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
+            int count = SA44B_Device.SHAPI_GetFastSweepCount(1e6, 10e6, 64);
+            double[] dB = new double[count];
+            Assert.Equal(0, SA44B_Device.SHAPI_GetFastSweep(dB, 1e6, 10e6, ref count, 64, 0));
+            int peak = Peak(dB, count);
+            Assert.InRange(peak, 3e6 / 6250 - 1, 3e6 / 6250 + 1);
+            Assert.InRange(dB[peak], -42.0, -38.0);
+        }
+
+        [Fact]
         public void SlowSweep_LowSensitivityReadsAsMid()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
