@@ -29,10 +29,10 @@ namespace HoundSharp.Tests
         // Slow sweep points are spaced by the ADC clock at clock 0 over the FFT size.
         private const double SlowBin = 486111.111 / 512;
 
-        private static int Peak(double[] dB, int count)
+        private static int Peak(double[] dB)
         {
             int peak = 0;
-            for (int i = 1; i < count; i++)
+            for (int i = 1; i < dB.Length; i++)
             {
                 if (dB[i] > dB[peak])
                     peak = i;
@@ -40,12 +40,23 @@ namespace HoundSharp.Tests
             return peak;
         }
 
+        // A slow sweep (one average) or a fast sweep, which must fill as many points as its count gives.
+        private static double[] Sweep(bool fast, double start, double stop, int fftSize, int imageHandling)
+        {
+            int count = fast ? SA44B_Device.SHAPI_GetFastSweepCount(start, stop, fftSize)
+                : SA44B_Device.SHAPI_GetSlowSweepCount(start, stop, fftSize);
+            double[] dB = new double[count];
+            int returnCount = 0;
+            Assert.Equal(0, fast ? SA44B_Device.SHAPI_GetFastSweep(dB, start, stop, ref returnCount, fftSize, imageHandling)
+                : SA44B_Device.SHAPI_GetSlowSweep(dB, start, stop, ref returnCount, fftSize, 1, imageHandling));
+            Assert.Equal(count, returnCount);
+            return dB;
+        }
+
         private static double SweepPeak(double start, double stop, int imageHandling)
         {
-            int count = SA44B_Device.SHAPI_GetSlowSweepCount(start, stop, 512);
-            double[] dB = new double[count];
-            Assert.Equal(0, SA44B_Device.SHAPI_GetSlowSweep(dB, start, stop, ref count, 512, 1, imageHandling));
-            return dB[Peak(dB, count)];
+            double[] dB = Sweep(false, start, stop, 512, imageHandling);
+            return dB[Peak(dB)];
         }
 
         // A filter frequency of 0 leaves that filter off.
@@ -74,12 +85,8 @@ namespace HoundSharp.Tests
         public void SlowSweep_FindsCarrierAtItsLevel()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
-            int count = SA44B_Device.SHAPI_GetSlowSweepCount(100e6, 101e6, 512);
-            double[] dB = new double[count];
-            int returnCount = 0;
-            Assert.Equal(0, SA44B_Device.SHAPI_GetSlowSweep(dB, 100e6, 101e6, ref returnCount, 512, 1, 0));
-            Assert.Equal(count, returnCount);
-            int peak = Peak(dB, count);
+            double[] dB = Sweep(false, 100e6, 101e6, 512, 0);
+            int peak = Peak(dB);
             Assert.InRange(peak, 0.3e6 / SlowBin - 2, 0.3e6 / SlowBin + 2);
             Assert.InRange(dB[peak], -32.0, -28.0);
         }
@@ -88,23 +95,16 @@ namespace HoundSharp.Tests
         public void FastSweep_PeaksAtCarrier()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
-            int count = SA44B_Device.SHAPI_GetFastSweepCount(100e6, 101e6, 64);
-            double[] dB = new double[count];
-            int returnCount = 0;
-            Assert.Equal(0, SA44B_Device.SHAPI_GetFastSweep(dB, 100e6, 101e6, ref returnCount, 64, 0));
-            Assert.Equal(count, returnCount);
             // 32 points per 200 kHz step.
-            Assert.InRange(Peak(dB, count), 0.3e6 / 6250 - 1, 0.3e6 / 6250 + 1);
+            Assert.InRange(Peak(Sweep(true, 100e6, 101e6, 64, 0)), 0.3e6 / 6250 - 1, 0.3e6 / 6250 + 1);
         }
 
         [Fact]
         public void SlowSweep_ImageRejectBelow20MHzKeepsCarrier()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
-            int count = SA44B_Device.SHAPI_GetSlowSweepCount(3.93e6, 4.93e6, 512);
-            double[] dB = new double[count];
-            Assert.Equal(0, SA44B_Device.SHAPI_GetSlowSweep(dB, 3.93e6, 4.93e6, ref count, 512, 1, 0));
-            int peak = Peak(dB, count);
+            double[] dB = Sweep(false, 3.93e6, 4.93e6, 512, 0);
+            int peak = Peak(dB);
             Assert.InRange(peak, 0.07e6 / SlowBin - 2, 0.07e6 / SlowBin + 2);
             Assert.InRange(dB[peak], -42.0, -38.0);
         }
@@ -113,10 +113,8 @@ namespace HoundSharp.Tests
         public void FastSweep_LowChunkBelow16MHzKeepsCarrier()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
-            int count = SA44B_Device.SHAPI_GetFastSweepCount(1e6, 10e6, 64);
-            double[] dB = new double[count];
-            Assert.Equal(0, SA44B_Device.SHAPI_GetFastSweep(dB, 1e6, 10e6, ref count, 64, 0));
-            int peak = Peak(dB, count);
+            double[] dB = Sweep(true, 1e6, 10e6, 64, 0);
+            int peak = Peak(dB);
             Assert.InRange(peak, 3e6 / 6250 - 1, 3e6 / 6250 + 1);
             Assert.InRange(dB[peak], -42.0, -38.0);
         }
