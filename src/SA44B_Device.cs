@@ -737,7 +737,7 @@ namespace HoundSharp
                 SendSLIP(2, COMMAND_SERIAL_DATA, 1);
                 GetSerialData(1);
                 if (inBuf[0] == 0)
-                    return lastClock;
+                    return 0;
                 outbuf[0] = 67; outbuf[1] = 1;
                 SendSLIP(2);
                 System.Threading.Thread.Sleep(250);
@@ -780,8 +780,10 @@ namespace HoundSharp
         private static double CalcIFClip(double freq)
         {
             // Attenuation index 0 to 5 from lastAtten in dB; it selects the 150 point low band or
-            // 426 point high band flatness row.
+            // 426 point high band flatness row, and the flash holds rows for 0 to 15 dB only, so
+            // 20 and 25 dB use the 15 dB row.
             int iatten = (int)Math.Floor(0.1 + lastAtten / 5.0);
+            int flatrow = Math.Min(iatten, 3);
             bool preampon = (lastPreamp != 0);
             double decimatorrolloff = 2.5e-9;
             if (m_HasPreamp)
@@ -836,8 +838,8 @@ namespace HoundSharp
                     freqint = 0;
                     freq2int = 0;
                 }
-                flatness = LowBandFlatness[iatten * 150 + freqint] * (1.0 - freqfrac)
-                        + LowBandFlatness[iatten * 150 + freq2int] * freqfrac;
+                flatness = LowBandFlatness[flatrow * 150 + freqint] * (1.0 - freqfrac)
+                        + LowBandFlatness[flatrow * 150 + freq2int] * freqfrac;
 
                 // Low band flatness bytes are centred on 128 at 1/32 dB per count; high band uses
                 // 1/16 dB per count.
@@ -883,8 +885,8 @@ namespace HoundSharp
                     freqint = 0;
                     freq2int = 0;
                 }
-                flatness = HighBandFlatness[iatten * 426 + freqint] * (1.0 - freqfrac)
-                    + HighBandFlatness[iatten * 426 + freq2int] * freqfrac;
+                flatness = HighBandFlatness[flatrow * 426 + freqint] * (1.0 - freqfrac)
+                    + HighBandFlatness[flatrow * 426 + freq2int] * freqfrac;
                 // Adds a decimator rolloff that grows linearly with frequency, 4e-9 dB per Hz with
                 // the preamp flag set. Example: 1 GHz adds 4 dB.
                 flatness = freq * decimatorrolloff + (flatness - 128.0) / 16.0;
@@ -1217,23 +1219,25 @@ namespace HoundSharp
         }
         private static void TallySmallFFTPower(int[] pI, int[] pQ, int offset, int pwrpersamp, double scalefactor, double[] pPwrArray)
         {
-            double[] window = new double[256];
-            double[] dRe = new double[256];
-            double[] dIm = new double[256];
-            double[] dGRe = new double[256];
-            double[] dGIm = new double[256];
+            double[] window = new double[pwrpersamp * 2];
+            double[] dRe = new double[pwrpersamp * 2];
+            double[] dIm = new double[pwrpersamp * 2];
+            double[] dGRe = new double[pwrpersamp * 2];
+            double[] dGIm = new double[pwrpersamp * 2];
             // FFT of 2 times pwrpersamp samples keeps the first quarter and the last quarter of
-            // bins, the centre of the spectrum; pwrpersamp must not exceed 128.
+            // bins, the centre of the spectrum. Only the 256 settled samples of a step are used;
+            // a larger FFT is zero padded, with the samples scaled to keep a tone's power.
             int FFTsize = pwrpersamp * 2;
             int s = pwrpersamp / 2;
+            int n = Math.Min(FFTsize, 256);
             int i;
-            for (i = 0; i < FFTsize; i++)
+            for (i = 0; i < n; i++)
             {
-                dRe[i] = (double)pI[i + offset] * scalefactor;
-                dIm[i] = (double)pQ[i + offset] * scalefactor;
+                dRe[i] = (double)pI[i + offset] * scalefactor * FFTsize / n;
+                dIm[i] = (double)pQ[i + offset] * scalefactor * FFTsize / n;
             }
-            BuildWindow(0, FFTsize, window);
-            WindowData(FFTsize, dRe, dIm, window);
+            BuildWindow(0, n, window);
+            WindowData(n, dRe, dIm, window);
             FFT(FFTsize, false, dRe, dIm, dGRe, dGIm);
 
             for (i = 0; i < s; i++)
@@ -1315,10 +1319,9 @@ namespace HoundSharp
         }
         private static double IF_FREQ()
         {
-            // With IF 1 selected the IF is six times the ADC clock, and OSCFREQ is applied a
-            // second time here.
+            // With IF 1 selected the IF is six times the ADC clock, which already carries OSCFREQ.
             if (lastIFSelected != 0)
-                return ADCCLK() * 6 * OSCFREQ;
+                return ADCCLK() * 6;
             if (lastClock != 0)
                 return 10687500.0 * OSCFREQ;
             return 10694444.4444 * OSCFREQ;
@@ -1450,7 +1453,9 @@ namespace HoundSharp
         }
         public static int SHAPI_ConfigureFast(double attenVal, int mixerBand, int sensitivity, int decimation, int useIF2_9, int ADCclock)
         {
-            int iatten = (int)(attenVal / 5.0);
+            // Rounded to 5 dB steps as SetAtten does; lastAtten holds dB, so it is compared with
+            // the steps times 5.
+            int iatten = (int)Math.Floor(attenVal * 0.2 + 0.5);
             if (decimation < 1)
                 return ERROR_OUT_OF_RANGE;
             if (decimation > 16)
@@ -1461,7 +1466,7 @@ namespace HoundSharp
                 return ERROR_OUT_OF_RANGE;
             if (FTDeviceOK == false)
                 return ERROR_DEVICE_NOT_LOADED;
-            if (lastAtten != iatten)
+            if (lastAtten != iatten * 5)
                 SetAtten(attenVal);
             if (lastIFSelected != useIF2_9)
                 SelectIFFreq((byte)useIF2_9);
@@ -1543,8 +1548,10 @@ namespace HoundSharp
             BuildWindow(0, FFTSize, dWindow);
             for (i = 0; i < steps; i++)
             {
-                ProcessNBChunk(TargetCenterFreq(startFreq, nativebw, minimum, i),
+                int ret = ProcessNBChunk(TargetCenterFreq(startFreq, nativebw, minimum, i),
                     span, minimum, FFTSize, avgCount, imageHandling, dBArray, i * minimum);
+                if (ret != 0)
+                    return ret;
             }
             returnCount = steps * minimum;
             return 0;
@@ -1585,7 +1592,9 @@ namespace HoundSharp
                 mixLowSel = 1;
 
             SetBestFracStep(ctrfreq, span, 0);
-            GetSomeData(iBigI, iBigQ, (uint)ii);
+            int ret = GetSomeData(iBigI, iBigQ, (uint)ii);
+            if (ret != 0)
+                return ret;
             for (i = 0; i < ii; i++)
             {
                 dGRe[i] = iBigI[i] * scalefactor;
@@ -1654,7 +1663,9 @@ namespace HoundSharp
             {
                 SetBestSecFracStep();
                 System.Threading.Thread.Sleep(5);
-                GetSomeData(iBigI, iBigQ, (uint)ii);
+                ret = GetSomeData(iBigI, iBigQ, (uint)ii);
+                if (ret != 0)
+                    return ret;
                 for (i = 0; i < ii; i++)
                 {
                     dGRe[i] = iBigI[i] * scalefactor;
@@ -1909,7 +1920,7 @@ namespace HoundSharp
         {
             double scalefactor = 1.0 / 32768.0;
 
-            double[] dFFT = new double[256];
+            double[] dFFT = new double[pdsize];
             int i, j;
             int finalcount = (freq2 - freq1 + 1);
             // Each 200 kHz step returns 2048 bytes, 512 IQ pairs.
@@ -1971,7 +1982,7 @@ namespace HoundSharp
         private static int ProcFSChunkLOW(double[] pwrdata, int pdsize, int freq1, int freq2)
         {
             double scalefactor = 1.0 / 32768.0;
-            double[] dFFT = new double[256];
+            double[] dFFT = new double[pdsize];
 
             int i, j;
             int finalcount = (freq2 - freq1 + 1);
@@ -2207,8 +2218,10 @@ namespace HoundSharp
             Int32[] iBigQ = new int[65536];
             // The arrays must hold 65536 samples, matching the fixed loop lengths in
             // FillMeasRcvrStruct.
-            SHAPI_GetIQDataPacket(iBigI, iBigQ, ref RFFREQUENCY, 65536);
+            int ret = SHAPI_GetIQDataPacket(iBigI, iBigQ, ref RFFREQUENCY, 65536);
             mrs.RFFrequency = RFFREQUENCY;
+            if (ret != 0)
+                return ret;
             FillMeasRcvrStruct(ref mrs, lastDecimation, iBigI, iBigQ);
             return 0;
         }
@@ -2227,11 +2240,11 @@ namespace HoundSharp
                 return ERROR_DEVICE_NOT_LOADED;
             centerFreq = centerFreq * OSCFREQ;
             SetBestFracStep(centerFreq, 1000.0, 0);
-            GetSomeData(pIData, pQData, (uint)(size));
+            int ret = GetSomeData(pIData, pQData, (uint)(size));
             // Reports the actually tuned centre, the real LO minus the IF, scaled by the
-            // oscillator ratio.
+            // oscillator ratio, and GetSomeData's error when the read failed.
             centerFreq = pri_LOActual * OSCFREQ - IF_FREQ();
-            return 0;
+            return ret;
         }
         /// <summary>
         /// Makes a classic NBFM/AM/Measurement reciever rec function locally

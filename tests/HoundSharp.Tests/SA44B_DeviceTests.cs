@@ -53,10 +53,26 @@ namespace HoundSharp.Tests
             return dB;
         }
 
+        // The highest point lies within tolerance of index and within 2 dB of level.
+        private static void AssertPeak(double[] dB, double index, double tolerance, double level)
+        {
+            int peak = Peak(dB);
+            Assert.InRange(peak, index - tolerance, index + tolerance);
+            Assert.InRange(dB[peak], level - 2, level + 2);
+        }
+
         private static double SweepPeak(double start, double stop, int imageHandling)
         {
             double[] dB = Sweep(false, start, stop, 512, imageHandling);
             return dB[Peak(dB)];
+        }
+
+        private static double MeanMagnitude(int[] pI, int[] pQ)
+        {
+            double mag = 0;
+            for (int i = 0; i < pI.Length; i++)
+                mag += Math.Sqrt((double)pI[i] * pI[i] + (double)pQ[i] * pQ[i]);
+            return mag / pI.Length;
         }
 
         // A filter frequency of 0 leaves that filter off.
@@ -84,11 +100,12 @@ namespace HoundSharp.Tests
         [Fact]
         public void SlowSweep_FindsCarrierAtItsLevel()
         {
-            Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
-            double[] dB = Sweep(false, 100e6, 101e6, 512, 0);
-            int peak = Peak(dB);
-            Assert.InRange(peak, 0.3e6 / SlowBin - 2, 0.3e6 / SlowBin + 2);
-            Assert.InRange(dB[peak], -32.0, -28.0);
+            // 25 dB is past the four rows (0 to 15 dB) of the calibration's flatness tables.
+            foreach (double atten in new[] { 0.0, 25.0 })
+            {
+                Assert.Equal(0, SA44B_Device.SHAPI_Configure(atten, 0, 1, 1, 0, 0));
+                AssertPeak(Sweep(false, 100e6, 101e6, 512, 0), 0.3e6 / SlowBin, 2, -30);
+            }
         }
 
         [Fact]
@@ -96,27 +113,23 @@ namespace HoundSharp.Tests
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
             // 32 points per 200 kHz step.
-            Assert.InRange(Peak(Sweep(true, 100e6, 101e6, 64, 0)), 0.3e6 / 6250 - 1, 0.3e6 / 6250 + 1);
+            AssertPeak(Sweep(true, 100e6, 101e6, 64, 0), 0.3e6 / 6250, 1, -30);
+            // FFT size 2048, the largest allowed, gives 1024 points per step.
+            AssertPeak(Sweep(true, 100e6, 101e6, 2048, 0), 0.3e6 / 195.3125, 4, -30);
         }
 
         [Fact]
         public void SlowSweep_ImageRejectBelow20MHzKeepsCarrier()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
-            double[] dB = Sweep(false, 3.93e6, 4.93e6, 512, 0);
-            int peak = Peak(dB);
-            Assert.InRange(peak, 0.07e6 / SlowBin - 2, 0.07e6 / SlowBin + 2);
-            Assert.InRange(dB[peak], -42.0, -38.0);
+            AssertPeak(Sweep(false, 3.93e6, 4.93e6, 512, 0), 0.07e6 / SlowBin, 2, -40);
         }
 
         [Fact]
         public void FastSweep_LowChunkBelow16MHzKeepsCarrier()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
-            double[] dB = Sweep(true, 1e6, 10e6, 64, 0);
-            int peak = Peak(dB);
-            Assert.InRange(peak, 3e6 / 6250 - 1, 3e6 / 6250 + 1);
-            Assert.InRange(dB[peak], -42.0, -38.0);
+            AssertPeak(Sweep(true, 1e6, 10e6, 64, 0), 3e6 / 6250, 1, -40);
         }
 
         [Fact]
@@ -201,10 +214,20 @@ namespace HoundSharp.Tests
             Assert.Equal(0, SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref centre, 65536));
             Assert.InRange(centre, 50e6 - 1000, 50e6 + 1000);
             // A -20 dBm carrier is 10961 counts at mid sensitivity, 0 dB attenuation.
-            double mag = 0;
-            for (int i = 0; i < 65536; i++)
-                mag += Math.Sqrt((double)pI[i] * pI[i] + (double)pQ[i] * pQ[i]);
-            Assert.InRange(mag / 65536, 10961 * 0.9, 10961 * 1.1);
+            Assert.InRange(MeanMagnitude(pI, pQ), 10961 * 0.9, 10961 * 1.1);
+        }
+
+        [Fact]
+        public void ConfigureFast_ChangesAttenuation()
+        {
+            Assert.Equal(0, SA44B_Device.SHAPI_ConfigureFast(5, 0, 1, 1, 0, 0));
+            Assert.Equal(0, SA44B_Device.SHAPI_ConfigureFast(25, 0, 1, 1, 0, 0));
+            int[] pI = new int[4096];
+            int[] pQ = new int[4096];
+            double centre = 50e6;
+            Assert.Equal(0, SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref centre, 4096));
+            // 25 dB takes the -20 dBm carrier from 10961 counts to 616.
+            Assert.InRange(MeanMagnitude(pI, pQ), 616 * 0.9, 616 * 1.1);
         }
 
         [Fact]
