@@ -67,8 +67,13 @@ namespace HoundSharp.Tests
             return dB[Peak(dB)];
         }
 
-        private static double MeanMagnitude(int[] pI, int[] pQ)
+        // Captures size IQ samples tuned to centre, which then holds the tuned centre, and
+        // gives their mean magnitude in counts.
+        private static double CaptureMagnitude(ref double centre, int size)
         {
+            int[] pI = new int[size];
+            int[] pQ = new int[size];
+            Assert.Equal(0, SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref centre, size));
             double mag = 0;
             for (int i = 0; i < pI.Length; i++)
                 mag += Math.Sqrt((double)pI[i] * pI[i] + (double)pQ[i] * pQ[i]);
@@ -208,13 +213,11 @@ namespace HoundSharp.Tests
         public void IQDataPacket_HoldsCarrierAtTunedCentre()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
-            int[] pI = new int[65536];
-            int[] pQ = new int[65536];
             double centre = 50e6;
-            Assert.Equal(0, SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref centre, 65536));
+            double mag = CaptureMagnitude(ref centre, 65536);
             Assert.InRange(centre, 50e6 - 1000, 50e6 + 1000);
             // A -20 dBm carrier is 10961 counts at mid sensitivity, 0 dB attenuation.
-            Assert.InRange(MeanMagnitude(pI, pQ), 10961 * 0.9, 10961 * 1.1);
+            Assert.InRange(mag, 10961 * 0.9, 10961 * 1.1);
         }
 
         [Fact]
@@ -222,27 +225,22 @@ namespace HoundSharp.Tests
         {
             Assert.Equal(0, SA44B_Device.SHAPI_ConfigureFast(5, 0, 1, 1, 0, 0));
             Assert.Equal(0, SA44B_Device.SHAPI_ConfigureFast(25, 0, 1, 1, 0, 0));
-            int[] pI = new int[4096];
-            int[] pQ = new int[4096];
             double centre = 50e6;
-            Assert.Equal(0, SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref centre, 4096));
             // 25 dB takes the -20 dBm carrier from 10961 counts to 616.
-            Assert.InRange(MeanMagnitude(pI, pQ), 616 * 0.9, 616 * 1.1);
+            Assert.InRange(CaptureMagnitude(ref centre, 4096), 616 * 0.9, 616 * 1.1);
         }
 
         [Fact]
         public void OscRatio_MovesTunedCentre()
         {
             Assert.Equal(0, SA44B_Device.SHAPI_Configure(0, 0, 1, 1, 0, 0));
-            int[] pI = new int[4096];
-            int[] pQ = new int[4096];
             double nominal = 50e6;
-            SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref nominal, 4096);
+            CaptureMagnitude(ref nominal, 4096);
             double shifted = 50e6;
             SA44B_Device.SHAPI_SetOscRatio(1 + 1e-5);
             try
             {
-                SA44B_Device.SHAPI_GetIQDataPacket(pI, pQ, ref shifted, 4096);
+                CaptureMagnitude(ref shifted, 4096);
             }
             finally
             {
