@@ -272,10 +272,10 @@ namespace HoundSharp
             buf[1] = (byte)(inc - 2);
             // The expected reply size tells the helper how many bytes to read back from the device
             // for this command.
-            buf[12] = (byte)((uint)(size % 256));
-            buf[13] = (byte)((uint)(size >> 8) % 256);
-            buf[14] = (byte)((uint)(size >> 16) % 256);
-            buf[15] = (byte)((uint)(size >> 24) % 256);
+            buf[12] = (byte)(size % 256);
+            buf[13] = (byte)((size >> 8) % 256);
+            buf[14] = (byte)((size >> 16) % 256);
+            buf[15] = (byte)((size >> 24) % 256);
             pipeClient.Write(buf, 0, 16);
             pipeClient.Flush();
             // A short pause after every packet paces commands to the device; removing it changes
@@ -336,7 +336,7 @@ namespace HoundSharp
             outbuf[4] = 0xbc;
             // Bits 4 and up of the first PLL byte carry the output divider; divisor must be small
             // enough that 0x86 plus 16 times divisor fits in a byte.
-            outbuf[2] += (byte)((byte)16 * divisor);
+            outbuf[2] += (byte)(16 * divisor);
             SendSLIP(5);
             outbuf[0] = 68; outbuf[1] = 4;
             SendSLIP(2);
@@ -390,7 +390,7 @@ namespace HoundSharp
             outbuf[0] = 76; outbuf[1] = 0; outbuf[2] = 0x86;
             outbuf[3] = 0x41;
             outbuf[4] = 0xbc;
-            outbuf[2] += (byte)((byte)16 * preselect);
+            outbuf[2] += (byte)(16 * preselect);
             SendSLIP(5);
             outbuf[0] = 68; outbuf[1] = (byte)bottomdiv;
             SendSLIP(2);
@@ -475,7 +475,7 @@ namespace HoundSharp
             // Each write is followed by 150 ms so the chip settles before the next step of the
             // sequence.
             System.Threading.Thread.Sleep(150);
-            outbuf[0] = 73; outbuf[1] = (byte)56; outbuf[2] = 0x03;
+            outbuf[0] = 73; outbuf[1] = 56; outbuf[2] = 0x03;
             SendSLIP(3);
             System.Threading.Thread.Sleep(150);
             outbuf[0] = 73; outbuf[1] = 00; outbuf[2] = 0x74;
@@ -484,7 +484,7 @@ namespace HoundSharp
             outbuf[0] = 73; outbuf[1] = 00; outbuf[2] = 0x70;
             SendSLIP(3);
             System.Threading.Thread.Sleep(150);
-            outbuf[0] = 73; outbuf[1] = (byte)56; outbuf[2] = 0x00;
+            outbuf[0] = 73; outbuf[1] = 56; outbuf[2] = 0x00;
             SendSLIP(3);
             System.Threading.Thread.Sleep(150);
         }
@@ -521,7 +521,7 @@ namespace HoundSharp
         {
             // Load the reference
             outbuf[0] = 79;
-            outbuf[1] = (byte)2;
+            outbuf[1] = 2;
             // A zero count per 200 kHz loads reference setting 0 instead of 2.
             if (CountPer200K == 0)
             {
@@ -554,7 +554,7 @@ namespace HoundSharp
         private static int SetTGAtten(byte iAtten)
         {
             outbuf[0] = 65;
-            outbuf[1] = (byte)iAtten;
+            outbuf[1] = iAtten;
             SendSLIP(2, COMMAND_TO_TG, 0);
 
             return 0;
@@ -635,16 +635,16 @@ namespace HoundSharp
             k = 4;
             for (i = 0; i < size; i++)
             {
-                iValue = (uint)inBuf[k++];
-                j = (uint)inBuf[k++];
+                iValue = inBuf[k++];
+                j = inBuf[k++];
                 // Samples are 16 bit little endian two's complement, converted to signed int by
                 // subtracting 65536 above 32767.
                 val = (int)iValue + (int)j * 256;
                 if (val >= 32768)
                     val -= 65536;
                 bufI[i] = val;
-                iValue = (uint)inBuf[k++];
-                j = (uint)inBuf[k++];
+                iValue = inBuf[k++];
+                j = inBuf[k++];
                 val = (int)iValue + (int)j * 256;
                 if (val >= 32768)
                     val -= 65536;
@@ -667,14 +667,14 @@ namespace HoundSharp
             k = 0;
             for (i = offset; i < offset + 512; i++)
             {
-                uint iValue = (uint)inBuf[k++];
-                j = (uint)inBuf[k++];
-                val = (int)(iValue) + (int)(j) * 256;
+                uint iValue = inBuf[k++];
+                j = inBuf[k++];
+                val = (int)iValue + (int)j * 256;
                 if (val >= 32768)
                     val -= 65536;
                 bufI[i] = val;
-                iValue = (uint)inBuf[k++];
-                j = (byte)inBuf[k++];
+                iValue = inBuf[k++];
+                j = inBuf[k++];
                 val = (int)iValue + (int)j * 256;
                 if (val >= 32768)
                     val -= 65536;
@@ -697,7 +697,7 @@ namespace HoundSharp
             {
                 uint iValue = inBuf[amountread++];
                 uint j = inBuf[amountread++];
-                val = (int)(iValue) + (int)(j) * 256;
+                val = (int)iValue + (int)j * 256;
                 if (val >= 32768)
                     val -= 65536;
                 bufI[i] = val;
@@ -1233,8 +1233,8 @@ namespace HoundSharp
             int i;
             for (i = 0; i < n; i++)
             {
-                dRe[i] = (double)pI[i + offset] * scalefactor * FFTsize / n;
-                dIm[i] = (double)pQ[i + offset] * scalefactor * FFTsize / n;
+                dRe[i] = pI[i + offset] * scalefactor * FFTsize / n;
+                dIm[i] = pQ[i + offset] * scalefactor * FFTsize / n;
             }
             BuildWindow(0, n, window);
             WindowData(n, dRe, dIm, window);
@@ -1344,7 +1344,7 @@ namespace HoundSharp
         {
             int i;
             // The small offset guards against a square root landing just below an integer.
-            int j = (int)Math.Floor(Math.Sqrt((double)num) + .001);
+            int j = (int)Math.Floor(Math.Sqrt(num) + .001);
             for (i = 2; i <= j; i++)
             {
                 if (num % i == 0)
@@ -1829,7 +1829,7 @@ namespace HoundSharp
                     }
                 }
             }
-            secintfreq = (int)Math.Floor(freq2 / 10000000.0);
+            secintfreq = Math.Floor(freq2 / 10000000.0);
             df2 = freq2 -
                 secintfreq * 10000000.00;
             minimumOffset = 500000;
@@ -1872,7 +1872,7 @@ namespace HoundSharp
             // back down.
             pri_LOIdeal = (freq1 + extrapowof2) / Math.Pow(2, pri_div);
             sec_LOIdeal =
-                (double)(freq2 + secextrapowof2) /
+                (freq2 + secextrapowof2) /
                 Math.Pow(2, sec_div);
             pri_LOActual = (pri_intfreq + (double)
                 pri_frac_numerator / pri_frac_denominator) * 10000000;
@@ -2071,7 +2071,7 @@ namespace HoundSharp
             int start1 = (int)Math.Floor(startFreq / 200000);
             double span = stopFreq - startFreq;
             //Calculate our center offset so we don't go below 552 since the other side will align to 800
-            centeroffset = (int)(80 - start1);
+            centeroffset = 80 - start1;
             if (centeroffset < 0)
                 centeroffset = 0;
             int stop1 = (int)Math.Ceiling(.0001 + stopFreq / 200000.0);
@@ -2125,7 +2125,7 @@ namespace HoundSharp
                     ProcFSChunk(ampdata, centeroffset * otherfft, otherfft,
                         start1 + centeroffset - 53, stop1 - 53);
                 System.Threading.Thread.Sleep(5);
-                ProcFSChunk(ampdata, ((int)106) * otherfft, otherfft, start1 + 53, stop1 + 53);
+                ProcFSChunk(ampdata, 106 * otherfft, otherfft, start1 + 53, stop1 + 53);
             }
             else
             {
@@ -2240,7 +2240,7 @@ namespace HoundSharp
                 return ERROR_DEVICE_NOT_LOADED;
             centerFreq = centerFreq * OSCFREQ;
             SetBestFracStep(centerFreq, 1000.0, 0);
-            int ret = GetSomeData(pIData, pQData, (uint)(size));
+            int ret = GetSomeData(pIData, pQData, (uint)size);
             // Reports the actually tuned centre, the real LO minus the IF, scaled by the
             // oscillator ratio, and GetSomeData's error when the read failed.
             centerFreq = pri_LOActual * OSCFREQ - IF_FREQ();
@@ -2261,7 +2261,7 @@ namespace HoundSharp
             double valn, basefreqold = 0, basefreqnew = 0, lastactival = 0;
             for (i = 0; i < 65536; i++)
             {
-                valn = Math.Atan2((double)iBigQ[i], (double)iBigI[i]);
+                valn = Math.Atan2(iBigQ[i], iBigI[i]);
                 // Phase difference per sample wrapped to plus or minus pi, scaled by 1/(2 pi) and
                 // the sample rate to Hz.
                 dout[i] = basefreqold - valn;
@@ -2360,7 +2360,7 @@ namespace HoundSharp
             double mag = 0;
             for (i = 0; i < 65536; i++)
             {
-                dout[i] = Math.Sqrt((double)(iBigQ[i] * iBigQ[i] + iBigI[i] * iBigI[i]));
+                dout[i] = Math.Sqrt(iBigQ[i] * iBigQ[i] + iBigI[i] * iBigI[i]);
                 // update the total power of this signal
                 mag += dout[i]; // assume really high gain for just power        
             }
