@@ -684,7 +684,7 @@ namespace HoundSharp
         }
         private static int GetStreamingPacket(Int32[] bufI, Int32[] bufQ, uint offset)
         {
-            uint i, k;
+            uint i;
             Int32 val;
             // A streaming packet is exactly 16384 bytes, 4096 IQ pairs; anything shorter returns
             // ERROR_READ_TIMEOUT.
@@ -692,7 +692,6 @@ namespace HoundSharp
             if (amountread < 16384)
                 return ERROR_READ_TIMEOUT;
             amountread = 0;
-            k = 0;
             for (i = offset; i < offset + 4096; i++)
             {
                 uint iValue = inBuf[amountread++];
@@ -791,17 +790,14 @@ namespace HoundSharp
             bool IF2_9 = (lastIFSelected == 1);
             double bottom = -10.5;
             double flatness = 0;
-            double bbmad;
             double prmad = 0;
             double att;
             int freqint;
             int freq2int;
             double freqfrac;
-            double mixLoss = 12.0; //12 dB in medium gain
-            double ifLoss = 15.83;
             // Gain loss terms are read as 0.02 dB per count from the calibration words.
-            mixLoss = GainMid2High * 0.02 + 12.0 - 2.56;
-            ifLoss = GainLow2Mid * 0.02 + 16.0 - 2.56;
+            double mixLoss = GainMid2High * 0.02 + 12.0 - 2.56;
+            double ifLoss = GainLow2Mid * 0.02 + 16.0 - 2.56;
 
             if (freq < 150000000.0)
             {
@@ -897,7 +893,6 @@ namespace HoundSharp
                     prmad *= 0.1;
                 }
             }
-            double rolloff = 0;
             // With IF 1 selected the IF loss added above is removed again.
             if (IF2_9)
             {
@@ -906,7 +901,7 @@ namespace HoundSharp
                 else
                     bottom -= IFLOSS10_7B1 * 0.1;
             }
-            return bottom - rolloff + flatness + att - prmad;
+            return bottom + flatness + att - prmad;
         }
         /**
 	 * Reads the calibration data off the first 4096 bytes of the flash
@@ -1174,7 +1169,6 @@ namespace HoundSharp
         private static double GetPower(int k, int width, double[] gRe, double[] gIm)
         {
             double pwr = 0;
-            double MW = 1;
             // Width 3 sums bins k-1 to k+1 and needs 1 <= k <= n-2; any other width returns bin k
             // alone.
             if (width == 3)
@@ -1187,7 +1181,7 @@ namespace HoundSharp
             {
                 pwr = gRe[k] * gRe[k] + gIm[k] * gIm[k]; //get the power
             }
-            return pwr * MW;
+            return pwr;
         }
 
         private static void FreqOffsetTheData(int bufsize, double dPhaseStep, double[] dReIn, double[] dImIn, double[] dReOut, double[] dImOut)
@@ -1506,11 +1500,10 @@ namespace HoundSharp
             // bins so it can be centred.
             int steps = (int)(Math.Ceiling((stopFreq - startFreq) * lastDecimation / 201000.0));
             double nativebw = ADCCLK() / FFTSize / lastDecimation;
-            double span = (stopFreq - startFreq) / steps * 1.0;
+            double span = (stopFreq - startFreq) / steps;
             int minimum = (int)Math.Ceiling(span / nativebw);
             if (minimum % 2 == 1)
                 minimum += 1;
-            span = nativebw * minimum;
             return steps * minimum;
         }
         /// <summary>
@@ -1536,7 +1529,7 @@ namespace HoundSharp
             int i;
             int steps = (int)(Math.Ceiling((stopFreq - startFreq) * lastDecimation / 201000.0));
             double nativebw = ADCCLK() / FFTSize / lastDecimation;
-            double span = (stopFreq - startFreq) / steps * 1.0;
+            double span = (stopFreq - startFreq) / steps;
             int minimum = (int)Math.Ceiling(span / nativebw);
             if (minimum % 2 == 1)
                 minimum += 1;
@@ -2258,7 +2251,7 @@ namespace HoundSharp
             double[] dout = new double[65536];
             double[] pfilt = new double[256];
             int i;
-            double valn, basefreqold = 0, basefreqnew = 0, lastactival = 0;
+            double valn, basefreqold = 0, lastactival = 0;
             for (i = 0; i < 65536; i++)
             {
                 valn = Math.Atan2(iBigQ[i], iBigI[i]);
@@ -2302,7 +2295,6 @@ namespace HoundSharp
             double FMaxMin = -1E9;
             double FMinMax = 1E9;
             double frms = 0;
-            double fPkVPkperSec = 0;
             double fPeriodDev = 1E7;
             double fAudioInHertz = 0;
             // Statistics skip the first quarter so the filters have settled.
@@ -2446,13 +2438,12 @@ namespace HoundSharp
         private static void BandPassFilter(double passfreq, int n, double[] data, double val)
         {
             double c = Math.Cos(2 * Math.PI * passfreq);
-            double val2 = val;
-            double e = (1 - 2 * val2 * c + val2 * val2) / (2 - 2 * c);
+            double e = (1 - 2 * val * c + val * val) / (2 - 2 * c);
             double d0 = 1 - e;
-            double d1 = 2 * (e - val2) * c;
-            double d2 = val2 * val2 - e;
-            double c1 = 2 * val2 * c;
-            double c2 = -val2 * val2;
+            double d1 = 2 * (e - val) * c;
+            double d2 = val * val - e;
+            double c1 = 2 * val * c;
+            double c2 = -val * val;
             RecursiveFilter(d0, d1, d2, c1, c2, n, data);
         }
         private static void RecursiveFilter(double a0, double a1, double a2, double b1, double b2, int n, double[] data)
