@@ -357,10 +357,10 @@ namespace HoundSharp
             {
                 outbuf[3] = 128;
             }
-            int denom = numerator % 32;
-            int denom2 = numerator / 32;
-            outbuf[3] += (byte)denom2;
-            outbuf[4] = (byte)(denom * 8);
+            int lsword = numerator % 32;
+            int msword = numerator / 32;
+            outbuf[3] += (byte)msword;
+            outbuf[4] = (byte)(lsword * 8);
             SendSLIP(5);
         }
         /// <summary>
@@ -407,10 +407,10 @@ namespace HoundSharp
             {
                 outbuf[3] = 128;
             }
-            int denom = numerator % 32;
-            int denom2 = numerator / 32;
-            outbuf[3] += (byte)denom2;
-            outbuf[4] = (byte)(denom * 8);
+            int lsword = numerator % 32;
+            int msword = numerator / 32;
+            outbuf[3] += (byte)msword;
+            outbuf[4] = (byte)(lsword * 8);
             SendSLIP(5);
         }
         private static void SetADF4350Freq(double freq)
@@ -490,28 +490,28 @@ namespace HoundSharp
         }
         private static void QuickSetLO(double freq)
         {
-            int difference = 0;
+            int divisor = 0;
             double sensefreq = freq;
             // Doubles the frequency until it reaches the 2.2 GHz VCO range, counting the doublings
             // as the output divider. Example: 500 MHz doubles three times to 4 GHz with divider 3.
             while (sensefreq < 2200000000.0)
             {
                 sensefreq *= 2.0;
-                difference += 1;
+                divisor += 1;
             }
             // Splits the VCO frequency into whole 10 MHz units and a numerator in 100 kHz units
             // over a denominator of 100.
             int intfreq = (int)Math.Floor(sensefreq / 10000000.0);
-            int denom = (int)Math.Floor((sensefreq
+            int numerator = (int)Math.Floor((sensefreq
                 - intfreq * 10000000.0) / 100000.0);
             // Above 149.9 MHz the high band PLL is programmed, otherwise the low band one.
             if (freq > 149900000.0)
             {
-                SetLOHB(intfreq, denom, 100, difference);
+                SetLOHB(intfreq, numerator, 100, divisor);
             }
             else
             {
-                SetLOLB(intfreq, denom, 100, difference);
+                SetLOLB(intfreq, numerator, 100, divisor);
             }
         }
         //=============================================
@@ -1751,7 +1751,7 @@ namespace HoundSharp
         }
         private static void SetBestFracStep(double ctrfreq, double span, int mixLowSel)
         {
-            double intfreq, intfreq2, secintfreq;
+            double numerator, numerator2, secintfreq;
             double extrapowof2 = 0.0, secextrapowof2 = 0.0;
             int divisor;
             double minimumOffset = 500000;
@@ -1790,7 +1790,7 @@ namespace HoundSharp
             pri_intfreq = (int)Math.Floor(freq1 / 10000000.0);
             double df2 =
              (freq1 - pri_intfreq * 10000000.0);
-            double accumulate = -1;
+            double offset = -1;
             // The search may stop early past divisor 90 once the residual offset is under 5% of
             // the span plus 5 kHz, scaled by the VCO multiplication.
             double minOffset2 = Math.Pow(2, pri_div) * (span * .05 + 5000);
@@ -1800,20 +1800,20 @@ namespace HoundSharp
             {
                 if (isPrime(divisor))
                 {
-                    intfreq = Math.Floor(df2 * divisor * 0.0000001);
-                    intfreq2 = intfreq + 1.0;
-                    accumulate = intfreq2 / divisor * 10000000.0 - df2;
-                    if (accumulate < minimumOffset)
+                    numerator = Math.Floor(df2 * divisor * 0.0000001);
+                    numerator2 = numerator + 1.0;
+                    offset = numerator2 / divisor * 10000000.0 - df2;
+                    if (offset < minimumOffset)
                     {
-                        minimumOffset = accumulate;
-                        pri_frac_numerator = (int)intfreq2;
+                        minimumOffset = offset;
+                        pri_frac_numerator = (int)numerator2;
                         pri_frac_denominator = divisor;
                     }
-                    accumulate = df2 - intfreq / divisor * 10000000.0;
-                    if (accumulate < minimumOffset)
+                    offset = df2 - numerator / divisor * 10000000.0;
+                    if (offset < minimumOffset)
                     {
-                        minimumOffset = accumulate;
-                        pri_frac_numerator = (int)intfreq;
+                        minimumOffset = offset;
+                        pri_frac_numerator = (int)numerator;
                         pri_frac_denominator = divisor;
                     }
                     if ((divisor > 90) && (minimumOffset < minOffset2))
@@ -1835,24 +1835,24 @@ namespace HoundSharp
                     continue;
                 if (isPrime(divisor))
                 {
-                    intfreq = Math.Floor(df2 * divisor * 0.0000001);
-                    intfreq2 = intfreq + 1.0;
+                    numerator = Math.Floor(df2 * divisor * 0.0000001);
+                    numerator2 = numerator + 1.0;
                     // The secondary target aims for half of minOffset2 away from the exact value
                     // rather than zero.
-                    accumulate = Math.Abs(intfreq2 / divisor * 10000000.0 - df2 - minOffset2 * .5);
+                    offset = Math.Abs(numerator2 / divisor * 10000000.0 - df2 - minOffset2 * .5);
 
-                    if (accumulate < minimumOffset)
+                    if (offset < minimumOffset)
                     {
-                        minimumOffset = accumulate;
-                        sec_frac_numerator = (int)intfreq2;
+                        minimumOffset = offset;
+                        sec_frac_numerator = (int)numerator2;
                         sec_frac_denominator = divisor;
                     }
-                    accumulate = Math.Abs(df2 - intfreq / divisor * 10000000.0 - minOffset2 * .5);
+                    offset = Math.Abs(df2 - numerator / divisor * 10000000.0 - minOffset2 * .5);
 
-                    if (accumulate < minimumOffset)
+                    if (offset < minimumOffset)
                     {
-                        minimumOffset = accumulate;
-                        sec_frac_numerator = (int)intfreq;
+                        minimumOffset = offset;
+                        sec_frac_numerator = (int)numerator;
                         sec_frac_denominator = divisor;
                     }
                     if ((divisor > 90) && (minimumOffset < minOffset2))
