@@ -541,12 +541,12 @@ namespace HoundSharp
         {
             // The tracking generator takes frequencies in 10 Hz units as a 32 bit little endian
             // value; frequencies above about 42.9 GHz do not fit.
-            uint temp0 = (uint)(freq * 0.1);
+            uint tgfreq = (uint)(freq * 0.1);
             outbuf[0] = 70;
-            outbuf[1] = (byte)(temp0 % 256);
-            outbuf[2] = (byte)((temp0 >> 8) % 256);
-            outbuf[3] = (byte)((temp0 >> 16) % 256);
-            outbuf[4] = (byte)((temp0 >> 24) % 256);
+            outbuf[1] = (byte)(tgfreq % 256);
+            outbuf[2] = (byte)((tgfreq >> 8) % 256);
+            outbuf[3] = (byte)((tgfreq >> 16) % 256);
+            outbuf[4] = (byte)((tgfreq >> 24) % 256);
             SendSLIP(5, COMMAND_TO_TG, 0);
             return 0;
         }
@@ -562,19 +562,19 @@ namespace HoundSharp
 
         private static int TGSweep(double startFreq, double stepFreq, int count)
         {
-            uint temp0 = (uint)(startFreq * 0.1);
-            uint temp1 = (uint)(stepFreq * 0.1);
+            uint tgstart = (uint)(startFreq * 0.1);
+            uint tgstep = (uint)(stepFreq * 0.1);
             outbuf[0] = 83;
-            outbuf[1] = (byte)(temp0 % 256);
-            outbuf[2] = (byte)((temp0 >> 8) % 256);
-            outbuf[3] = (byte)((temp0 >> 16) % 256);
-            outbuf[4] = (byte)((temp0 >> 24) % 256);
+            outbuf[1] = (byte)(tgstart % 256);
+            outbuf[2] = (byte)((tgstart >> 8) % 256);
+            outbuf[3] = (byte)((tgstart >> 16) % 256);
+            outbuf[4] = (byte)((tgstart >> 24) % 256);
             SendSLIP(5, COMMAND_TO_TG, 0);
             outbuf[0] = 84;
-            outbuf[1] = (byte)(temp1 % 256);
-            outbuf[2] = (byte)((temp1 >> 8) % 256);
-            outbuf[3] = (byte)((temp1 >> 16) % 256);
-            outbuf[4] = (byte)((temp1 >> 24) % 256);
+            outbuf[1] = (byte)(tgstep % 256);
+            outbuf[2] = (byte)((tgstep >> 8) % 256);
+            outbuf[3] = (byte)((tgstep >> 16) % 256);
+            outbuf[4] = (byte)((tgstep >> 24) % 256);
             SendSLIP(5, COMMAND_TO_TG, 0);
             outbuf[0] = 71; outbuf[1] = (byte)(count % 256);
             outbuf[2] = (byte)((count >> 8) % 256);
