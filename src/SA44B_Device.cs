@@ -984,12 +984,12 @@ namespace HoundSharp
             freq *= -243055.6 / count;
 
             // Correction index in 5 kHz steps from -119 kHz, clamped to 0..50.
-            int aa = (int)((119000 + freq) / 5000);
-            if (aa < 0)
-                aa = 0;
-            if (aa > 50)
-                aa = 50;
-            double res = IFCorrections10_7[aa];
+            int freqint = (int)((119000 + freq) / 5000);
+            if (freqint < 0)
+                freqint = 0;
+            if (freqint > 50)
+                freqint = 50;
+            double res = IFCorrections10_7[freqint];
             res *= GetDecimatorFlatness(freq);
             return res;
         }
@@ -1255,21 +1255,21 @@ namespace HoundSharp
             // Maps a baseband offset to a position in the 12 entry decimatorFlatness table in dB,
             // then returns the matching linear gain factor.
             double filterloss = Math.Abs(freq * lastDecimation * 40 / 486111.1);
-            int aa;
-            int bb;
-            double cc;
+            int lossint;
+            int loss2int;
+            double flatness;
 
-            // The index is capped at 10 so bb stays at most 11 inside the table.
-            aa = (int)Math.Floor(filterloss);
-            if (aa > 10)
-                aa = 10;
-            bb = aa + 1;
+            // The index is capped at 10 so loss2int stays at most 11 inside the table.
+            lossint = (int)Math.Floor(filterloss);
+            if (lossint > 10)
+                lossint = 10;
+            loss2int = lossint + 1;
 
-            cc = (bb - filterloss) * decimatorFlatness[aa] + (filterloss - aa) * decimatorFlatness[bb];
+            flatness = (loss2int - filterloss) * decimatorFlatness[lossint] + (filterloss - lossint) * decimatorFlatness[loss2int];
 
-            cc = Math.Pow(10, -0.1 * cc);
+            flatness = Math.Pow(10, -0.1 * flatness);
 
-            return cc;
+            return flatness;
         }
         private static double[] decimatorFlatness = { -0.6, -0.6, -0.5, -0.3, 0.0, 0.10, 0.15, 0.20, 0.0,
                 -0.3, -0.6, -0.9};
