@@ -2251,7 +2251,7 @@ namespace HoundSharp
             double[] dout = new double[65536];
             double[] pfilt = new double[256];
             int i;
-            double valn, basefreqold = 0, lastactival = 0;
+            double valn, basefreqold = 0, carrieroffset = 0;
             for (i = 0; i < 65536; i++)
             {
                 valn = Math.Atan2(iBigQ[i], iBigI[i]);
@@ -2261,19 +2261,19 @@ namespace HoundSharp
                 if (dout[i] > Math.PI) dout[i] -= 2 * Math.PI;
                 if (dout[i] < -Math.PI) dout[i] += 2 * Math.PI;
 
-                const double RADPERSAMP = 0.15915494309189535;
-                dout[i] = dout[i] * RADPERSAMP * ADCCLK() / decimation;
-                if (i > 0) lastactival += dout[i];
+                const double CYCLESPERRAD = 0.15915494309189535;
+                dout[i] = dout[i] * CYCLESPERRAD * ADCCLK() / decimation;
+                if (i > 0) carrieroffset += dout[i];
                 basefreqold = valn;
             }
             // The mean frequency deviation over the buffer gives the offset of the carrier from
             // the tuned frequency.
-            lastactival /= 65535.0;
-            double rfc = MeasRcvrStruct.RFFrequency - lastactival;
+            carrieroffset /= 65535.0;
+            double rfc = MeasRcvrStruct.RFFrequency - carrieroffset;
             double apf = decimation * MeasRcvrStruct.AudioBPFreq / ADCCLK();
             for (i = 1; i < 65536; i++)
             {
-                dout[i] -= lastactival;
+                dout[i] -= carrieroffset;
             }
             if (MeasRcvrStruct.UseBPF != 0)
             {
