@@ -1020,11 +1020,11 @@ namespace HoundSharp
         private static void FFT(int n, bool inverse, double[] gRe, double[] gIm, double[] GRe, double[] GIm)
         {
             int lgN = 0;
-            int c3 = 1;
+            int pow2 = 1;
             // n must be a power of two; lgN counts its stages. Example: 512 gives 9.
-            while (c3 < n)
+            while (pow2 < n)
             {
-                c3 *= 2;
+                pow2 *= 2;
                 lgN++;
             }
             GRe[n - 1] = gRe[n - 1];
